@@ -1,0 +1,7 @@
+namespace ConnectorHelpers.SuperKitMobile.Models {
+    /// <summary>
+    /// No members, so there is nothing to read or write for this type.
+    /// </summary>
+    public class SmInvoiceOut {
+    }
+}
