@@ -29,7 +29,7 @@ namespace Alnotor.Infrastructure.Statistics.Event
 			foreach (var item in counters.Keys)
 			{
 				// Builds one key per day in the form RestartCount_dd_MM_yyyy.
-				yield return DictionaryAggregateData.CreatePerDayCounter(TABLE, string.Format("{0}_{1:dd_MM_yyyy}", GROUP, item), item, false, 1);
+				yield return DictionaryAggregateData.CreatePerDayCounter(TABLE, string.Format("{0}_{1:dd_MM_yyyy}", GROUP, item), item, false, counters[item]);
 			}
 		}
 		public static void Send()
