@@ -12,6 +12,7 @@ namespace Examples
         {
             { "update", UpdateExample.Run },
             { "statistics", StatisticsExample.Run },
+            { "wizard", WizardExample.Run },
         };
 
         public static int Main(string[] args)

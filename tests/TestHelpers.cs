@@ -26,24 +26,20 @@ namespace Alnotor.Tests
     }
 
     /// <summary>
-    /// An HttpListener on 127.0.0.1 that serves fixed files by path, answers 200 to a POST and
-    /// records every request.
+    /// A plain HTTP server on 127.0.0.1 that serves fixed files by path, answers 200 to a POST and
+    /// records every request. It also takes requests sent to it as a proxy (absolute URL in the
+    /// request line).
     /// </summary>
     public sealed class TestServer : IDisposable
     {
-        private readonly HttpListener _listener = new HttpListener();
+        private readonly TcpListener _listener = new TcpListener(IPAddress.Loopback, 0);
         public readonly Dictionary<string, string> Files = new Dictionary<string, string>();
         public readonly ConcurrentQueue<ReceivedRequest> Requests = new ConcurrentQueue<ReceivedRequest>();
 
         public TestServer()
         {
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
-            BaseUrl = "http://127.0.0.1:" + port + "/";
-            _listener.Prefixes.Add(BaseUrl);
             _listener.Start();
+            BaseUrl = "http://127.0.0.1:" + ((IPEndPoint)_listener.LocalEndpoint).Port + "/";
             new Thread(Serve) { IsBackground = true }.Start();
         }
 
@@ -51,48 +47,90 @@ namespace Alnotor.Tests
 
         private void Serve()
         {
-            while (_listener.IsListening)
+            while (true)
             {
-                HttpListenerContext context;
                 try
                 {
-                    context = _listener.GetContext();
+                    using (TcpClient client = _listener.AcceptTcpClient())
+                    {
+                        Answer(client.GetStream());
+                    }
                 }
-                catch
+                catch (ObjectDisposedException)
                 {
                     return;
                 }
-                var body = new MemoryStream();
-                context.Request.InputStream.CopyTo(body);
-                Requests.Enqueue(new ReceivedRequest
+                catch (SocketException)
                 {
-                    Method = context.Request.HttpMethod,
-                    Url = context.Request.Url,
-                    ContentType = context.Request.ContentType,
-                    Body = body.ToArray()
-                });
-                string text;
-                int status = 200;
-                if (context.Request.HttpMethod != "POST" && !Files.TryGetValue(context.Request.Url.AbsolutePath, out text))
-                {
-                    status = 404;
-                    text = "not found";
+                    return;
                 }
-                else
+                catch (IOException)
                 {
-                    Files.TryGetValue(context.Request.Url.AbsolutePath, out text);
                 }
-                byte[] answer = Encoding.UTF8.GetBytes(text ?? "OK");
-                context.Response.StatusCode = status;
-                context.Response.ContentLength64 = answer.Length;
-                context.Response.OutputStream.Write(answer, 0, answer.Length);
-                context.Response.Close();
             }
+        }
+
+        private void Answer(NetworkStream stream)
+        {
+            var head = new StringBuilder();
+            while (!head.ToString().EndsWith("\r\n\r\n"))
+            {
+                int b = stream.ReadByte();
+                if (b < 0)
+                {
+                    return;
+                }
+                head.Append((char)b);
+            }
+            string[] lines = head.ToString().Split(new[] { "\r\n" }, StringSplitOptions.RemoveEmptyEntries);
+            string[] requestLine = lines[0].Split(' ');
+            var request = new ReceivedRequest
+            {
+                Method = requestLine[0],
+                Url = requestLine[1].StartsWith("http") ? new Uri(requestLine[1]) : new Uri(BaseUrl + requestLine[1].TrimStart('/')),
+                Body = new byte[0]
+            };
+            foreach (string line in lines)
+            {
+                int colon = line.IndexOf(':');
+                string name = colon > 0 ? line.Substring(0, colon).Trim().ToLowerInvariant() : "";
+                if (name == "content-type")
+                {
+                    request.ContentType = line.Substring(colon + 1).Trim();
+                }
+                else if (name == "content-length")
+                {
+                    request.Body = new byte[int.Parse(line.Substring(colon + 1).Trim())];
+                }
+            }
+            int read = 0;
+            while (read < request.Body.Length)
+            {
+                int n = stream.Read(request.Body, read, request.Body.Length - read);
+                if (n <= 0)
+                {
+                    break;
+                }
+                read += n;
+            }
+            Requests.Enqueue(request);
+
+            string text;
+            string status = "200 OK";
+            if (!Files.TryGetValue(request.Url.AbsolutePath, out text))
+            {
+                status = request.Method == "POST" ? status : "404 Not Found";
+                text = request.Method == "POST" ? "OK" : "not found";
+            }
+            byte[] answer = Encoding.UTF8.GetBytes(text);
+            byte[] header = Encoding.ASCII.GetBytes("HTTP/1.1 " + status + "\r\nContent-Length: " + answer.Length + "\r\nConnection: close\r\n\r\n");
+            stream.Write(header, 0, header.Length);
+            stream.Write(answer, 0, answer.Length);
         }
 
         public void Dispose()
         {
-            _listener.Close();
+            _listener.Stop();
         }
     }
 

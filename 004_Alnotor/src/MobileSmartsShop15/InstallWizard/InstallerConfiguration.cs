@@ -4,7 +4,6 @@ using System.Security.Cryptography;
 using System.IO;
 using System.Windows.Forms;
 using System.Reflection;
-using Alnotor.Common;
 using System.Xml.Serialization;
 
 namespace MobileSmartsShop15.InstallWizard

@@ -223,7 +223,7 @@ namespace MobileSmartsShop15.InstallWizard.Statistics
         var statisticConfiguration = new MultiProcStatisticConfiguration(TargetStatisticType.All);
         // SendStatistics passes this path to the sender helper, so it must be set before sending.
         _sqliteFilePath = Path.Combine(Path.GetTempPath(), SQLITE_FILENAME);
-        var sqliteFile = new SQLiteFile(_sqliteFilePath, mPassword: "SQLITE_PASSWORD_PLACEHOLDER");
+        var sqliteFile = new SQLiteFile(_sqliteFilePath, strPassword: "SQLITE_PASSWORD_PLACEHOLDER");
 
         var eventProcessor = new ImmediatelyEventProcessor();
 
