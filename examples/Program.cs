@@ -13,6 +13,8 @@ namespace Examples
             { "update", UpdateExample.Run },
             { "statistics", StatisticsExample.Run },
             { "wizard", WizardExample.Run },
+            { "designer", ConnectorExample.RunDesigner },
+            { "connector", ConnectorExample.Run },
         };
 
         public static int Main(string[] args)

@@ -566,7 +566,7 @@ namespace Zalritor.SMConnector.ServerSide
                     .Select(s => new SmInvoiceIncoming()
                     {
                         Number = s.Id,
-                        TypeInvoice = InvoiceType.Приход,
+                        TypeInvoice = InvoiceType.VendorInvoice,
                         Items = s.CurrentItems
                             .Select(item => new SmProduct()
                             {
