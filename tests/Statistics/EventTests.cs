@@ -10,21 +10,8 @@ using static Alnotor.Tests.Statistics.StatisticsFile;
 
 namespace Alnotor.Tests.Statistics
 {
-    public class EventTests : IDisposable
+    public class EventTests : StatisticsFileTest
     {
-        private readonly TempFolder _folder = new TempFolder();
-        private readonly string _file;
-
-        public EventTests()
-        {
-            _file = _folder.File("stats.db");
-        }
-
-        public void Dispose()
-        {
-            _folder.Dispose();
-        }
-
         [Fact]
         public void ComputerInfoEvent_StoresTheMachineRows_KeepsTheCreateDateAndDrivesOnlyWhenAsked()
         {

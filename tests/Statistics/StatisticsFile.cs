@@ -11,6 +11,25 @@ using Xunit;
 namespace Alnotor.Tests.Statistics
 {
     /// <summary>
+    /// A test with a statistics file of its own, in a folder removed at the end.
+    /// </summary>
+    public abstract class StatisticsFileTest : System.IDisposable
+    {
+        protected readonly TempFolder _folder = new TempFolder();
+        protected readonly string _file;
+
+        protected StatisticsFileTest()
+        {
+            _file = _folder.File("stats.db");
+        }
+
+        public void Dispose()
+        {
+            _folder.Dispose();
+        }
+    }
+
+    /// <summary>
     /// Starts the statistics pipeline over a file the way the programs do, and reads rows back.
     /// </summary>
     public static class StatisticsFile

@@ -11,21 +11,8 @@ using static Alnotor.Tests.Statistics.StatisticsFile;
 
 namespace Alnotor.Tests.Statistics
 {
-    public class StorageTests : IDisposable
+    public class StorageTests : StatisticsFileTest
     {
-        private readonly TempFolder _folder = new TempFolder();
-        private readonly string _file;
-
-        public StorageTests()
-        {
-            _file = _folder.File("stats.db");
-        }
-
-        public void Dispose()
-        {
-            _folder.Dispose();
-        }
-
         [Fact]
         public void SentEvents_AreStoredInANewTableMadeFromTheFirstRecord()
         {
