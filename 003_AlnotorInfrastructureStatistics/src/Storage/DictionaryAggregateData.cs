@@ -82,14 +82,21 @@ namespace Alnotor.Infrastructure.Statistics.Storage
 
         private static long ToLong(IDictionary<string, object> fields, string name)
         {
-            object value;
-            return fields.TryGetValue(name, out value) && value != null && !(value is DBNull) ? Convert.ToInt64(value) : 0;
+            return Convert.ToInt64(SavedValue(fields, name));
         }
 
         private static double ToDouble(IDictionary<string, object> fields, string name)
         {
+            return Convert.ToDouble(SavedValue(fields, name));
+        }
+
+        /// <summary>
+        /// The saved value, or 0 when the row has none.
+        /// </summary>
+        private static object SavedValue(IDictionary<string, object> fields, string name)
+        {
             object value;
-            return fields.TryGetValue(name, out value) && value != null && !(value is DBNull) ? Convert.ToDouble(value) : 0;
+            return fields.TryGetValue(name, out value) && value != null && !(value is DBNull) ? value : 0;
         }
     }
 }

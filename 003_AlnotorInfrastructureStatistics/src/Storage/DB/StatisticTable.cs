@@ -10,14 +10,12 @@ namespace Alnotor.Infrastructure.Statistics.Storage.DB
     /// </summary>
     public class StatisticTable
     {
-        private readonly IDBConnection _connection;
-
         /// <summary>
         /// A table that is not in the file yet.
         /// </summary>
         public StatisticTable(IDBConnection connection, string table)
         {
-            _connection = connection;
+            Connection = connection;
             Table = table;
             Columns = new Dictionary<string, StatisticField>(StringComparer.OrdinalIgnoreCase);
         }
@@ -40,10 +38,7 @@ namespace Alnotor.Infrastructure.Statistics.Storage.DB
 
         public Dictionary<string, StatisticField> Columns { get; }
 
-        internal IDBConnection Connection
-        {
-            get { return _connection; }
-        }
+        internal IDBConnection Connection { get; }
 
         public void AddColumn(string name, Type type, bool isKey)
         {
@@ -58,12 +53,12 @@ namespace Alnotor.Infrastructure.Statistics.Storage.DB
 
         public IData GetById(IDField id)
         {
-            return _connection.GetByField(this, id.FieldName, id.Value).FirstOrDefault();
+            return Connection.GetByField(this, id.FieldName, id.Value).FirstOrDefault();
         }
 
         public void Add(IData data, bool? exist)
         {
-            _connection.Add(this, data, exist);
+            Connection.Add(this, data, exist);
         }
     }
 }
