@@ -58,14 +58,15 @@ namespace Alnotor.Tests.Core
         }
 
         [Fact]
-        public void IsUpdateAvailableFullInfo_WithoutTags_TakesTheNewestAndItsDownloadsPath()
+        public void IsUpdateAvailableFullInfo_WithoutTags_TakesTheNewestAndItsDownloadsPathOverHttps()
         {
             CheckUpdate.UpdatesBasePath = _server.BaseUrl;
 
             var found = CheckUpdate.IsUpdateAvailableFullInfo("Retail", new Version(1, 0, 0), "Retail");
 
             Assert.Equal(new Version(1, 3, 0), found.Version);
-            Assert.Equal("http://vendor-updates.example/downloads/Retail-1.3.0.msi", found.FilePath);
+            Assert.Equal("https://vendor-updates.example/downloads/Retail-1.3.0.msi", found.FilePath);
+            Assert.StartsWith("https://", CheckUpdate.PATH_SERVER);
         }
 
         [Fact]

@@ -11,11 +11,11 @@ namespace Alnotor.Infrastructure
     public class CheckUpdate
     {
         private const string FILE_VERSIONS = @"versions.xml";
-        private const string PLUGINS_PATH = "http://vendor-updates.example/downloads/plugins/";
-        private const string FILE_PLUGINS_VERSIONS = "http://vendor-updates.example/downloads/plugins/versionsPlugins.xml";
+        private const string PLUGINS_PATH = "https://vendor-updates.example/downloads/plugins/";
+        private const string FILE_PLUGINS_VERSIONS = "https://vendor-updates.example/downloads/plugins/versionsPlugins.xml";
 
         private const string FILE_UPDATE = "update.xml";
-        public const string PATH_SERVER = @"http://vendor-updates.example/updates";
+        public const string PATH_SERVER = @"https://vendor-updates.example/updates";
         private static string updPath;
 
         static CheckUpdate()
@@ -128,7 +128,7 @@ namespace Alnotor.Infrastructure
             public SoftwareVersionDescription()
             {
                 Description = "";
-                FilePath = "http://vendor-updates.example/downloads/MobileSMARTS.msi";
+                FilePath = "https://vendor-updates.example/downloads/MobileSMARTS.msi";
             }
 
             public string ProductName { get; set; }
@@ -179,26 +179,29 @@ namespace Alnotor.Infrastructure
                     if (nodeFile == null) continue;
                     String fileName = nodeFile.InnerText;
 
-                    result.Version = ver;
-
                     XmlNode nodeDate = xmlRoot.SelectSingleNode("update/date");
+                    DateTime releaseDate = result.ReleaseDate;
                     if (nodeDate != null)
                     {
-                        result.ReleaseDate = DateTime.ParseExact(nodeDate.InnerText, "dd.MM.yyyy HH:mm:ss",
-                            CultureInfo.CurrentCulture);
+                        releaseDate = DateTime.ParseExact(nodeDate.InnerText, "dd.MM.yyyy HH:mm:ss",
+                            CultureInfo.InvariantCulture);
                     }
                     XmlNode nodeFileOn = xmlRoot.SelectSingleNode("update/fromdownloads");
                     if (nodeFileOn != null)
                     {
                         if (bool.Parse(nodeFileOn.InnerText))
                         {
-                            result.FilePath = "http://vendor-updates.example/downloads/" + fileName;
+                            result.FilePath = "https://vendor-updates.example/downloads/" + fileName;
                         }
                         else
                         {
                             result.FilePath = fileName;
                         }
                     }
+                    // The version is stored only after its date and downloads flag were read, so a bad one
+                    // leaves the previous version with its own file and date.
+                    result.Version = ver;
+                    result.ReleaseDate = releaseDate;
                     XmlNode nodeDescription = xmlRoot.SelectSingleNode("update/description");
                     if (nodeDescription != null)
                     {
@@ -309,26 +312,29 @@ namespace Alnotor.Infrastructure
                         String fileName = nodeFile.InnerText;
 
                         result.DirectUpdateBasePath = UpdatesBasePath;
-                        result.Version = ver;
-
                         XmlNode nodeDate = xmlRoot.SelectSingleNode("update/date");
+                        DateTime releaseDate = result.ReleaseDate;
                         if (nodeDate != null)
                         {
-                            result.ReleaseDate = DateTime.ParseExact(nodeDate.InnerText, "dd.MM.yyyy HH:mm:ss",
-                                CultureInfo.CurrentCulture);
+                            releaseDate = DateTime.ParseExact(nodeDate.InnerText, "dd.MM.yyyy HH:mm:ss",
+                                CultureInfo.InvariantCulture);
                         }
                         XmlNode nodeFileOn = xmlRoot.SelectSingleNode("update/fromdownloads");
                         if (nodeFileOn != null)
                         {
                             if (bool.Parse(nodeFileOn.InnerText))
                             {
-                                result.FilePath = "http://vendor-updates.example/downloads/" + fileName;
+                                result.FilePath = "https://vendor-updates.example/downloads/" + fileName;
                             }
                             else
                             {
                                 result.FilePath = fileName;
                             }
                         }
+                        // The version is stored only after its date and downloads flag were read, so a bad one
+                        // leaves the previous version with its own file and date.
+                        result.Version = ver;
+                        result.ReleaseDate = releaseDate;
                         XmlNode nodeDescription = xmlRoot.SelectSingleNode("update/description");
                         if (nodeDescription != null)
                         {
@@ -432,26 +438,29 @@ namespace Alnotor.Infrastructure
                         String fileName = nodeFile.InnerText;
 
                         result.DirectUpdateBasePath = UpdatesBasePath;
-                        result.Version = ver;
-
                         XmlNode nodeDate = xmlRoot.SelectSingleNode("update/date");
+                        DateTime releaseDate = result.ReleaseDate;
                         if (nodeDate != null)
                         {
-                            result.ReleaseDate = DateTime.ParseExact(nodeDate.InnerText, "dd.MM.yyyy HH:mm:ss",
-                                CultureInfo.CurrentCulture);
+                            releaseDate = DateTime.ParseExact(nodeDate.InnerText, "dd.MM.yyyy HH:mm:ss",
+                                CultureInfo.InvariantCulture);
                         }
                         XmlNode nodeFileOn = xmlRoot.SelectSingleNode("update/fromdownloads");
                         if (nodeFileOn != null)
                         {
                             if (bool.Parse(nodeFileOn.InnerText))
                             {
-                                result.FilePath = "http://vendor-updates.example/downloads/" + fileName;
+                                result.FilePath = "https://vendor-updates.example/downloads/" + fileName;
                             }
                             else
                             {
                                 result.FilePath = fileName;
                             }
                         }
+                        // The version is stored only after its date and downloads flag were read, so a bad one
+                        // leaves the previous version with its own file and date.
+                        result.Version = ver;
+                        result.ReleaseDate = releaseDate;
                         XmlNode nodeDescription = xmlRoot.SelectSingleNode("update/description");
                         if (nodeDescription != null)
                         {

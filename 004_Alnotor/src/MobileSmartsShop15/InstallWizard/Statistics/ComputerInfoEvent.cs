@@ -193,7 +193,8 @@ namespace MobileSmartsShop15.InstallWizard.Statistics
             try
             {
                 // An empty machine name opens the local machine's hive.
-                using (RegistryKey ndpKey = RegistryKey.OpenRemoteBaseKey(RegistryHive.LocalMachine, "").OpenSubKey(@"SOFTWARE\Microsoft\NET Framework Setup\NDP\"))
+                using (RegistryKey baseKey = RegistryKey.OpenRemoteBaseKey(RegistryHive.LocalMachine, ""))
+                using (RegistryKey ndpKey = baseKey.OpenSubKey(@"SOFTWARE\Microsoft\NET Framework Setup\NDP\"))
                 {
                     foreach (string versionKeyName in ndpKey.GetSubKeyNames())
                     {
@@ -201,47 +202,52 @@ namespace MobileSmartsShop15.InstallWizard.Statistics
                         if (versionKeyName.StartsWith("v"))
                         {
 
-                            RegistryKey versionKey = ndpKey.OpenSubKey(versionKeyName);
-                            string name = (string)versionKey.GetValue("Version", "");
-                            string sp = versionKey.GetValue("SP", "").ToString();
-                            string install = versionKey.GetValue("Install", "").ToString();
-                            if (install == "" && name != "")
+                            using (RegistryKey versionKey = ndpKey.OpenSubKey(versionKeyName))
                             {
-                                environemnt.AppendLine(versionKeyName + "  " + name);
-                            }
-                            else if (sp != "" && install == "1")
-                            {
-                                environemnt.AppendLine(versionKeyName + "  " + name + "  SP" + sp);
-                            }
-
-                            // Keys such as v4 keep no Version of their own, so their profile
-                            // subkeys (for example Client, Full) are listed as "v4  Full
-                            // <version>".
-                            if (name == "")
-                            {
-                                foreach (string subKeyName in versionKey.GetSubKeyNames())
+                                string name = (string)versionKey.GetValue("Version", "");
+                                string sp = versionKey.GetValue("SP", "").ToString();
+                                string install = versionKey.GetValue("Install", "").ToString();
+                                if (install == "" && name != "")
                                 {
-                                    RegistryKey subKey = versionKey.OpenSubKey(subKeyName);
-                                    name = (string)subKey.GetValue("Version", "");
-                                    if (name != "")
-                                        sp = subKey.GetValue("SP", "").ToString();
-                                    install = subKey.GetValue("Install", "").ToString();
-                                    if (install == "")
-                                    {
-                                        environemnt.AppendLine(versionKeyName + "  " + name);
-                                    }
-                                    else
-                                    {
-                                        if (sp != "" && install == "1")
-                                        {
-                                            environemnt.AppendLine(versionKeyName + "  " + subKeyName + "  " + name + "  SP" + sp);
-                                        }
-                                        else if (install == "1")
-                                        {
-                                            environemnt.AppendLine(versionKeyName + "  " + subKeyName + "  " + name);
-                                        }
-                                    }
+                                    environemnt.AppendLine(versionKeyName + "  " + name);
+                                }
+                                else if (sp != "" && install == "1")
+                                {
+                                    environemnt.AppendLine(versionKeyName + "  " + name + "  SP" + sp);
+                                }
 
+                                // Keys such as v4 keep no Version of their own, so their profile
+                                // subkeys (for example Client, Full) are listed as "v4  Full
+                                // <version>".
+                                if (name == "")
+                                {
+                                    // A profile subkey without its own Version takes the SP of its version
+                                    // key, not the one of the subkey before it.
+                                    string parentSp = sp;
+                                    foreach (string subKeyName in versionKey.GetSubKeyNames())
+                                    {
+                                        using (RegistryKey subKey = versionKey.OpenSubKey(subKeyName))
+                                        {
+                                            name = (string)subKey.GetValue("Version", "");
+                                            sp = name != "" ? subKey.GetValue("SP", "").ToString() : parentSp;
+                                            install = subKey.GetValue("Install", "").ToString();
+                                            if (install == "")
+                                            {
+                                                environemnt.AppendLine(versionKeyName + "  " + name);
+                                            }
+                                            else
+                                            {
+                                                if (sp != "" && install == "1")
+                                                {
+                                                    environemnt.AppendLine(versionKeyName + "  " + subKeyName + "  " + name + "  SP" + sp);
+                                                }
+                                                else if (install == "1")
+                                                {
+                                                    environemnt.AppendLine(versionKeyName + "  " + subKeyName + "  " + name);
+                                                }
+                                            }
+                                        }
+                                    }
                                 }
                             }
                         }

@@ -131,6 +131,10 @@ namespace MobileSmartsShop15.InstallWizard.Statistics
     }
 
     static object _lockObj = new object();
+    /// <summary>
+    /// The last page switch queued by AddPage. Each switch runs after the one before it.
+    /// </summary>
+    static Task _pagesTask = Task.FromResult(0);
 
     /// <summary>
     /// If the hardware ID cannot be read, ERROR_MACHINE_ID is used so the sender still gets a
@@ -261,11 +265,16 @@ namespace MobileSmartsShop15.InstallWizard.Statistics
       try
       {
         if (IsEmployee) return;
-        // Clearing the current page records the final page's time before TimeSpent and the page
-        // rows are stored.
-        CurrentPage = null;
-        StoreInstallCommonEvent(installFinished);
-        StorePagesEvent(installFinished);
+        // The page switches still queued run first (WaitAny does not throw for a failed one).
+        // Clearing the current page then records the final page's time before TimeSpent and the
+        // page rows are stored, under the same lock as the switches.
+        Task.WaitAny(_pagesTask);
+        lock (_lockObj)
+        {
+          CurrentPage = null;
+          StoreInstallCommonEvent(installFinished);
+          StorePagesEvent(installFinished);
+        }
 
         // The helper reads the SQLite file, so it runs after both store steps.
         SendStatistics();
@@ -366,9 +375,9 @@ namespace MobileSmartsShop15.InstallWizard.Statistics
     public static void AddPage(string pageName, bool forward)
     {
       if (_isEmployee) return;
-      // Runs on the thread pool. The lock keeps pageNum, CurrentPage and both dictionaries
-      // consistent between calls.
-      Task.Run(() =>
+      // Runs on the thread pool after the previous switch, so switches keep the order of the
+      // calls. The lock keeps pageNum, CurrentPage and both dictionaries consistent between calls.
+      _pagesTask = _pagesTask.ContinueWith(previous =>
       {
         lock (_lockObj)
         {
@@ -476,11 +485,13 @@ namespace MobileSmartsShop15.InstallWizard.Statistics
     {
       try
       {
-        var baseKey = Registry.LocalMachine.OpenSubKey(valuePath);
-        object value = null;
-        if (baseKey != null)
-          value = baseKey.GetValue(valueName);
-        return value;
+        using (var baseKey = Registry.LocalMachine.OpenSubKey(valuePath))
+        {
+          object value = null;
+          if (baseKey != null)
+            value = baseKey.GetValue(valueName);
+          return value;
+        }
       }
       catch (Exception ex)
       {
