@@ -211,42 +211,48 @@ namespace Zalritor.SMConnector.ServerSide
                 string tableName = "Цены";
                 storage.BeginUploadTable(tableName, true);
 
-                foreach (var p in smProducts)
+                try
                 {
-                    // A blank or whitespace-only barcode gets a fresh GUID as product id, so such
-                    // products never match on a later import. A null barcode throws at Trim before
-                    // this check.
-                    var id = string.IsNullOrEmpty( p.Barcode.Trim()) ? Guid.NewGuid().ToString(): p.Barcode;
-                    var product = CreateProduct(id, p.Barcode, p.Name);
-                    product.SetField("Цена", p.Price);
-                    products.Add(product);
-
-                    // The price row is keyed by the product id chosen above. For blank barcodes
-                    // that is the GUID, not the barcode.
-                    var priceRow = CreatePriceRow(product.Id, p.Price);
-                    rows.Add(priceRow);
-
-                    // Products and price rows are flushed every 1000 products and once more at the
-                    // last product. The counter i has to reach smProducts.Count exactly for the
-                    // final partial batch to be sent.
-                    if ((++i == smProducts.Count) || products.Count >= 1000)
+                    foreach (var p in smProducts)
                     {
-                        ProductsBookAsync.AddProducts(products);
-                        products = new ProductCollection();
+                        // A blank or whitespace-only barcode gets a fresh GUID as product id, so such
+                        // products never match on a later import. A null barcode throws at Trim before
+                        // this check.
+                        var id = string.IsNullOrEmpty( p.Barcode.Trim()) ? Guid.NewGuid().ToString(): p.Barcode;
+                        var product = CreateProduct(id, p.Barcode, p.Name);
+                        product.SetField("Цена", p.Price);
+                        products.Add(product);
 
-                        var xmlData = serializer.Serialize(rows);
+                        // The price row is keyed by the product id chosen above. For blank barcodes
+                        // that is the GUID, not the barcode.
+                        var priceRow = CreatePriceRow(product.Id, p.Price);
+                        rows.Add(priceRow);
+
+                        // Products and price rows are flushed every 1000 products and once more at the
+                        // last product. The counter i has to reach smProducts.Count exactly for the
+                        // final partial batch to be sent.
+                        if ((++i == smProducts.Count) || products.Count >= 1000)
+                        {
+                            ProductsBookAsync.AddProducts(products);
+                            products = new ProductCollection();
+
+                            var xmlData = serializer.Serialize(rows);
                         
-                        storage.UploadTableRows(tableName, xmlData);
-                        rows = new RowCollection();
+                            storage.UploadTableRows(tableName, xmlData);
+                            rows = new RowCollection();
+                        }
+                    
+                    
                     }
-                    
-                    
                 }
-                // EndPersist runs only after every batch is added. An exception inside the loop
-                // skips both EndPersist and EndUploadTable.
-                ProductsBookAsync.EndPersist(false, true);
+                finally
+                {
+                    // EndPersist runs after every batch is added, and also when a product throws, so
+                    // the persist session and the table upload never stay open.
+                    ProductsBookAsync.EndPersist(false, true);
 
-                storage.EndUploadTable(tableName);
+                    storage.EndUploadTable(tableName);
+                }
                 LogWrite($"Загружено товаров {smProducts.Count}");
             }
         }
@@ -262,21 +268,27 @@ namespace Zalritor.SMConnector.ServerSide
 
                 ProductCollection products = new ProductCollection();
                 var i = 0;
-                foreach (var p in smProducts)
+                try
                 {
-                    var id = string.IsNullOrEmpty(p.Barcode.Trim()) ? Guid.NewGuid().ToString() : p.Barcode;
-                    var product = CreateProduct(id, p.Barcode, p.Name);
-                    products.Add(product);
-                    // Same flush rule as the price import: batches of 1000, plus the remainder at
-                    // the last item. An empty list never adds anything but still calls
-                    // Begin/EndPersist.
-                    if ((++i == smProducts.Count) || products.Count >= 1000)
+                    foreach (var p in smProducts)
                     {
-                        ProductsBookAsync.AddProducts(products);
-                        products = new ProductCollection();
+                        var id = string.IsNullOrEmpty(p.Barcode.Trim()) ? Guid.NewGuid().ToString() : p.Barcode;
+                        var product = CreateProduct(id, p.Barcode, p.Name);
+                        products.Add(product);
+                        // Same flush rule as the price import: batches of 1000, plus the remainder at
+                        // the last item. An empty list never adds anything but still calls
+                        // Begin/EndPersist.
+                        if ((++i == smProducts.Count) || products.Count >= 1000)
+                        {
+                            ProductsBookAsync.AddProducts(products);
+                            products = new ProductCollection();
+                        }
                     }
                 }
-                ProductsBookAsync.EndPersist(false, true);
+                finally
+                {
+                    ProductsBookAsync.EndPersist(false, true);
+                }
 
                 LogWrite($"Загружено товаров {smProducts.Count}");
             }
@@ -303,53 +315,59 @@ namespace Zalritor.SMConnector.ServerSide
                     //persist product book to directory;
                     ProductsBookAsync.BeginPersist(PathConfiguration.DocumentsPath, true, true, false);
                     var i = 0;
-                    foreach (var p in smDoc.Items)
+                    try
                     {
-                        var id = string.IsNullOrEmpty(p.Barcode.Trim()) ? Guid.NewGuid().ToString() : p.Barcode;
-                        var product = new Product()
+                        foreach (var p in smDoc.Items)
                         {
-                            Barcode = p.Barcode,
-                            Id = id,
-                            Name = p.Name,
-                            BasePackingId = p.Barcode
-                        };
-                        // The single packing uses the barcode as its id and BasePackingId.
-                        // Products with the same barcode therefore share a packing id, and a blank
-                        // barcode gives a blank packing id.
-                        product.SetPackings(new PackingCollection()
-                        {
-                            new Packing()
+                            var id = string.IsNullOrEmpty(p.Barcode.Trim()) ? Guid.NewGuid().ToString() : p.Barcode;
+                            var product = new Product()
                             {
-                                Id = p.Barcode,
-                                Name=_measureName
+                                Barcode = p.Barcode,
+                                Id = id,
+                                Name = p.Name,
+                                BasePackingId = p.Barcode
+                            };
+                            // The single packing uses the barcode as its id and BasePackingId.
+                            // Products with the same barcode therefore share a packing id, and a blank
+                            // barcode gives a blank packing id.
+                            product.SetPackings(new PackingCollection()
+                            {
+                                new Packing()
+                                {
+                                    Id = p.Barcode,
+                                    Name=_measureName
+                                }
+                            });
+
+                            products.Add(product);
+
+                            // The declared item points at the product id chosen above. PackingId stays
+                            // the raw barcode, matching the packing set above.
+                            var documentItem = new DocumentItem()
+                            {
+                                ProductId = id,
+                                ProductName = p.Name,
+                                DeclaredQuantity = p.Quantity,
+                                PackingId = p.Barcode,
+                            };
+
+                            documentItem.SetField("Цена", p.Price);
+
+                            doc.DeclaredItems.Add(documentItem);
+
+                            // The flush condition counts this invoice's items only; i restarts at zero
+                            // for each invoice.
+                            if ((++i == smDoc.Items.Count) || products.Count >= 1000)
+                            {
+                                ProductsBookAsync.AddProducts(products);
+                                products = new ProductCollection();
                             }
-                        });
-
-                        products.Add(product);
-
-                        // The declared item points at the product id chosen above. PackingId stays
-                        // the raw barcode, matching the packing set above.
-                        var documentItem = new DocumentItem()
-                        {
-                            ProductId = id,
-                            ProductName = p.Name,
-                            DeclaredQuantity = p.Quantity,
-                            PackingId = p.Barcode,
-                        };
-
-                        documentItem.SetField("Цена", p.Price);
-
-                        doc.DeclaredItems.Add(documentItem);
-
-                        // The flush condition counts this invoice's items only; i restarts at zero
-                        // for each invoice.
-                        if ((++i == smDoc.Items.Count) || products.Count >= 1000)
-                        {
-                            ProductsBookAsync.AddProducts(products);
-                            products = new ProductCollection();
                         }
                     }
-                    ProductsBookAsync.EndPersist(true, true);
+                    finally
+                    {
+                        ProductsBookAsync.EndPersist(true, true);
+                    }
                     documentCollection.Add(doc);
                     
                 }
@@ -467,21 +485,21 @@ namespace Zalritor.SMConnector.ServerSide
                                     .Where(x => x.DocumentTypeName == _priceChekTypeDocument)
                                     .ToList();
 
-                // Price is read from the item's "НоваяЦена" field and cast straight to decimal, so
-                // the whole query throws when an item lacks that field. The throw happens before
-                // the try block below, so it is not caught here.
-                var smProducts = exportDocumentsCheckPrice.SelectMany(s => s.CurrentItems)
-                    .Select(item => new SmProduct()
-                    {
-                        Barcode = item.ProductBarcode,
-                        DocNumber = "",
-                        Name = item.ProductName,
-                        Quantity = item.CurrentQuantity,
-                        Price = (decimal)(item.Fields.FirstOrDefault(x => x.FieldName == "НоваяЦена")?.Value)
-                    }).ToList();
-
                 try
                 {
+                    // Price is read from the item's "НоваяЦена" field and cast straight to decimal, so
+                    // the whole query throws when an item lacks that field. The throw is caught and
+                    // logged below, and the documents stay for the next pass.
+                    var smProducts = exportDocumentsCheckPrice.SelectMany(s => s.CurrentItems)
+                        .Select(item => new SmProduct()
+                        {
+                            Barcode = item.ProductBarcode,
+                            DocNumber = "",
+                            Name = item.ProductName,
+                            Quantity = item.CurrentQuantity,
+                            Price = (decimal)(item.Fields.FirstOrDefault(x => x.FieldName == "НоваяЦена")?.Value)
+                        }).ToList();
+
                     // Documents are removed from the server only after the file save returns
                     // without an exception. If the save throws, they stay and are retried on the
                     // next pass.

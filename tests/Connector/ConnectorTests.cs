@@ -107,6 +107,22 @@ namespace Alnotor.Tests.Connector
         }
 
         [Fact]
+        public void Export_APriceCheckItemWithoutANewPrice_StaysAndTheOtherExportsGoOn()
+        {
+            var priceCheck = new Document { Id = "EXP-PRC", DocumentTypeName = "Переоценка", Finished = true };
+            priceCheck.CurrentItems.Add(new DocumentItem { ProductBarcode = "222", CurrentQuantity = 1 });
+            var invoice = new Document { Id = "EXP-1", DocumentTypeName = "Поступление", Finished = true };
+            invoice.CurrentItems.Add(new DocumentItem { ProductBarcode = "333", CurrentQuantity = 7 });
+            DataStorage.SetDocumentsInternal(new DocumentCollection { priceCheck, invoice }, false, "");
+
+            Start();
+
+            WaitFor(() => DocumentStorage.Documents.Count == 1);
+            Assert.Equal("EXP-PRC", DocumentStorage.Documents.Single().Id);
+            Assert.Equal(new[] { "I;EXP-1;0", "II;EXP-1;0;333;7;;" }, File.ReadAllLines(_folder.File("out.txt")));
+        }
+
+        [Fact]
         public void WithLoggingOff_OnlyTheStartIsLogged_AndDisposeStopsTheWatch()
         {
             File.WriteAllLines(_folder.File("in.txt"), new[] { "P;2000000000042;Кефир;;1" });
