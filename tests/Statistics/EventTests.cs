@@ -145,7 +145,7 @@ namespace Alnotor.Tests.Statistics
 
             Assert.Equal("{\"Finished\":{\"Welcome\":{\"TimeSpent\":\"00:01:00\"}},\"Seconds\":60.0}", data.GetJsonData().Single());
             Assert.False(data.SetNestedValue(new string[0], 1.0));
-            Assert.Equal("{}", data.GetJsonData().Single());
+            Assert.Equal("{\"Finished\":{\"Welcome\":{\"TimeSpent\":\"00:01:00\"}},\"Seconds\":60.0}", data.GetJsonData().Single());
         }
     }
 }

@@ -2,10 +2,14 @@ using System;
 using System.Collections.Generic;
 using System.Data.SQLite;
 using System.IO;
+using System.Threading;
+using System.Threading.Tasks;
 using Alnotor.Infrastructure.Statistics;
 using Alnotor.Infrastructure.Statistics.Event;
 using Alnotor.Infrastructure.Statistics.Processor;
 using Alnotor.Infrastructure.Statistics.Storage;
+using Alnotor.Infrastructure.Statistics.Storage.DB;
+using Alnotor.Infrastructure.Statistics.Storage.SQLite;
 using Xunit;
 using static Alnotor.Tests.Statistics.StatisticsFile;
 
@@ -109,6 +113,45 @@ namespace Alnotor.Tests.Statistics
             Start(_file, "");
 
             Assert.Equal("1", Read(_file, "", "T", "early")["Value"]);
+        }
+
+        [Fact]
+        public void AFileDeletedWithoutAPassword_GetsItsTablesMadeAgain()
+        {
+            Start(_file, "");
+            Send(Record("T", "a", "Value", "1"));
+            File.Delete(_file);
+
+            Send(Record("T", "b", "Value", "2"));
+
+            Assert.Equal("2", Read(_file, "", "T", "b")["Value"]);
+        }
+
+        [Fact]
+        public void TheWriteLock_IsTakenOverFromAWriterThatDied_AndGivenBackWhenAnOpenFails()
+        {
+            // The handle kept here keeps the mutex alive after its holder ended, as in another process.
+            using (var died = new Mutex(false, @"Global\SQLiteFile_MS_MUTEX_FOR_WRITE156498763216587465"))
+            {
+                var writer = new Thread(() => died.WaitOne());
+                writer.Start();
+                writer.Join();
+                Start(_file, "");
+                Send(Record("T", "a", "Value", "1"));
+            }
+            File.WriteAllText(_folder.File("not a folder"), "");
+            Assert.False(new SQLiteFile(Path.Combine(_folder.File("not a folder"), "stats.db"), "").Open(false));
+
+            Task<object> read = Task.Run(() => Read(_file, "", "T", "a")["Value"]);
+
+            Assert.True(read.Wait(4000));
+            Assert.Equal("1", read.Result);
+        }
+
+        [Fact]
+        public void AStorageWithoutAConnection_OpensNothing()
+        {
+            Assert.False(new DBStatisticStorage(null).Open(false));
         }
 
         private class RecordingProcessor : IEventProcessor

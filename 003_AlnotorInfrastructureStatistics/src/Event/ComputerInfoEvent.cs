@@ -228,54 +228,56 @@ namespace Alnotor.Infrastructure.Statistics.Event
 			StringBuilder info = new StringBuilder(string.Empty);
 			try
 			{
-				using (RegistryKey ndpKey = RegistryKey.OpenRemoteBaseKey(RegistryHive.LocalMachine, "").OpenSubKey(@"SOFTWARE\Microsoft\NET Framework Setup\NDP\"))
+				using (RegistryKey baseKey = RegistryKey.OpenRemoteBaseKey(RegistryHive.LocalMachine, ""))
+				using (RegistryKey ndpKey = baseKey.OpenSubKey(@"SOFTWARE\Microsoft\NET Framework Setup\NDP\"))
 				{
 					foreach (string versionKeyName in ndpKey.GetSubKeyNames())
 					{
 						// Only subkeys whose names start with "v" are version entries.
 						if (versionKeyName.StartsWith("v"))
 						{
-							RegistryKey versionKey = ndpKey.OpenSubKey(versionKeyName);
-
-							string version = (string)versionKey.GetValue("Version", "");
-							string sp = versionKey.GetValue("SP", "").ToString();
-							string install = versionKey.GetValue("Install", "").ToString();
-							if (install == "" && version != "")
+							using (RegistryKey versionKey = ndpKey.OpenSubKey(versionKeyName))
 							{
-								info.AppendLine(versionKeyName + "  " + version);
-							}
-							else
-								if (sp != "" && install == "1")
+
+								string version = (string)versionKey.GetValue("Version", "");
+								string sp = versionKey.GetValue("SP", "").ToString();
+								string install = versionKey.GetValue("Install", "").ToString();
+								if (install == "" && version != "")
 								{
-									info.AppendLine(versionKeyName + "  " + version + "  SP" + sp);
+									info.AppendLine(versionKeyName + "  " + version);
 								}
-
-							// Versions with no Version value at the top level keep their data in
-							// subkeys, and those subkeys are walked instead.
-							if (version == "")
-							{
-								foreach (string subKeyName in versionKey.GetSubKeyNames())
-								{
-									RegistryKey subKey = versionKey.OpenSubKey(subKeyName);
-									version = (string)subKey.GetValue("Version", "");
-									if (version != "")
+								else
+									if (sp != "" && install == "1")
 									{
-										// A subkey without its own Version keeps the SP read from
-										// its parent.
-										sp = subKey.GetValue("SP", "").ToString();
+										info.AppendLine(versionKeyName + "  " + version + "  SP" + sp);
 									}
-									install = subKey.GetValue("Install", "").ToString();
-									if (install == "")
-									{ info.AppendLine(versionKeyName + "  " + version); }
-									else
+
+								// Versions with no Version value at the top level keep their data in
+								// subkeys, and those subkeys are walked instead.
+								if (version == "")
+								{
+									string parentSp = sp;
+									foreach (string subKeyName in versionKey.GetSubKeyNames())
 									{
-										if (sp != "" && install == "1")
+										using (RegistryKey subKey = versionKey.OpenSubKey(subKeyName))
 										{
-											info.AppendLine(versionKeyName + "  " + subKeyName + "  " + version + "  SP" + sp);
-										}
-										else if (install == "1")
-										{
-											info.AppendLine(versionKeyName + "  " + subKeyName + "  " + version);
+											version = (string)subKey.GetValue("Version", "");
+											// A subkey without its own Version takes the SP read from its parent.
+											sp = version != "" ? subKey.GetValue("SP", "").ToString() : parentSp;
+											install = subKey.GetValue("Install", "").ToString();
+											if (install == "")
+											{ info.AppendLine(versionKeyName + "  " + version); }
+											else
+											{
+												if (sp != "" && install == "1")
+												{
+													info.AppendLine(versionKeyName + "  " + subKeyName + "  " + version + "  SP" + sp);
+												}
+												else if (install == "1")
+												{
+													info.AppendLine(versionKeyName + "  " + subKeyName + "  " + version);
+												}
+											}
 										}
 									}
 								}

@@ -44,38 +44,42 @@ namespace Alnotor.Infrastructure.Statistics.Event
 		{
 			try
 			{
-				EventLog mobilesmartsLog = new EventLog("MobileSmartsServerLog");
-				var serviceStartDates = mobilesmartsLog.Entries.Cast<EventLogEntry>()
-										.Where(e => e.Source == "MobileSmartsServerManager" && e.InstanceId == 15001)
-										.GroupBy(e => e.TimeGenerated.Date);
-
-				// Stays empty if the System log can't be read. In that case every start counts.
-				var lastBootEntriesByDate = new Dictionary<DateTime, DateTime>();
-				try
+				using (EventLog mobilesmartsLog = new EventLog("MobileSmartsServerLog"))
 				{
-					EventLog systemLog = new EventLog("System");
-					lastBootEntriesByDate = systemLog.Entries.Cast<EventLogEntry>()
-						.Where(e => e.EventID == 6005)
-						.GroupBy(e => e.TimeGenerated.Date)
-						.ToDictionary(group => group.Key, group => group.Max(e => e.TimeGenerated));
-				}
-				catch (Exception ex)
-				{
-					Log.Write("On reading reboot dates:", ex);
-				}
+					var serviceStartDates = mobilesmartsLog.Entries.Cast<EventLogEntry>()
+											.Where(e => e.Source == "MobileSmartsServerManager" && e.InstanceId == 15001)
+											.GroupBy(e => e.TimeGenerated.Date);
 
-				// The LINQ query is lazy, so the log is read here, inside the outer try. The last
-				// 7 groups are days that have entries, not calendar days. When there are fewer
-				// than 7, a negative Skip keeps them all.
-				return serviceStartDates
-					.Skip(serviceStartDates.Count() - 7) //Берем только последние 7 дней
-					.ToDictionary(group => group.Key, group => group.Count(e =>
+					// Stays empty if the System log can't be read. In that case every start counts.
+					var lastBootEntriesByDate = new Dictionary<DateTime, DateTime>();
+					try
+					{
+						using (EventLog systemLog = new EventLog("System"))
 						{
-							DateTime lastComputerRestart;
-							// A day with no boot entry compares against MinValue, so all of its
-							// starts count.
-							return e.TimeGenerated >= (lastBootEntriesByDate.TryGetValue(e.TimeGenerated.Date, out lastComputerRestart) ? lastComputerRestart : DateTime.MinValue);
-						}));
+							lastBootEntriesByDate = systemLog.Entries.Cast<EventLogEntry>()
+								.Where(e => e.EventID == 6005)
+								.GroupBy(e => e.TimeGenerated.Date)
+								.ToDictionary(group => group.Key, group => group.Max(e => e.TimeGenerated));
+						}
+					}
+					catch (Exception ex)
+					{
+						Log.Write("On reading reboot dates:", ex);
+					}
+
+					// The LINQ query is lazy, so the log is read here, inside the outer try. The last
+					// 7 groups are days that have entries, not calendar days. When there are fewer
+					// than 7, a negative Skip keeps them all.
+					return serviceStartDates
+						.Skip(serviceStartDates.Count() - 7) //Берем только последние 7 дней
+						.ToDictionary(group => group.Key, group => group.Count(e =>
+							{
+								DateTime lastComputerRestart;
+								// A day with no boot entry compares against MinValue, so all of its
+								// starts count.
+								return e.TimeGenerated >= (lastBootEntriesByDate.TryGetValue(e.TimeGenerated.Date, out lastComputerRestart) ? lastComputerRestart : DateTime.MinValue);
+							}));
+				}
 			}
 			catch (Exception ex)
 			{

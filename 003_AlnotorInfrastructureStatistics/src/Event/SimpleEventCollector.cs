@@ -59,22 +59,24 @@ namespace Alnotor.Infrastructure.Statistics.Event
 				return false;
 			}
 			
-			// Rechecked before each add, so room freed by GetDataToStore is seen here.
-			CheckCapacity();
-
-			if (!canAdd)
-			{
-			    _rejected++;
-                // Wraps to 0 instead of overflowing.
-                if (_rejected == int.MaxValue)
-                {
-                    _rejected = 0;
-                }
-				return false;
-			}
-
+			// The capacity check, the rejected count and the add happen under one lock, so
+			// concurrent adds can't pass MaxCapacity.
 			lock (_queue)
 			{
+				// Rechecked before each add, so room freed by GetDataToStore is seen here.
+				CheckCapacity();
+
+				if (!canAdd)
+				{
+					_rejected++;
+					// Wraps to 0 instead of overflowing.
+					if (_rejected == int.MaxValue)
+					{
+						_rejected = 0;
+					}
+					return false;
+				}
+
 				_queue.Enqueue(evnt);
 				_realcount++;
 			}

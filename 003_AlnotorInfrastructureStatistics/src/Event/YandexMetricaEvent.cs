@@ -116,7 +116,7 @@ namespace Alnotor.Infrastructure.Statistics.Event
 			{
 				return false;
 			}
-			if (keys.Length > 5 && keys.Length == 0) //keys.Length < 0 - не может в принципе быть.
+			if (keys.Length > 5 || keys.Length == 0) //keys.Length < 0 - не может в принципе быть.
 			{
 				return false;
 			}
@@ -129,8 +129,6 @@ namespace Alnotor.Infrastructure.Statistics.Event
 					currentDictionary.Add(keys[i], new Dictionary<string, object>());
 					currentDictionary = currentDictionary[keys[i]] as Dictionary<string, object>;
 				}
-				// An empty array fails at this index and returns false, but the nested data has
-				// already been reset to empty.
 				currentDictionary.Add(keys[keys.Length - 1], value);
 				return true;
 			}
@@ -145,7 +143,7 @@ namespace Alnotor.Infrastructure.Statistics.Event
 			{
 				return false;
 			}
-			if (keys.Length > 5 && keys.Length == 0)
+			if (keys.Length > 5 || keys.Length == 0)
 			{
 				return false;
 			}

@@ -159,6 +159,11 @@ namespace Alnotor.Infrastructure.Statistics.Storage.DB
         /// </summary>
         public bool Open(bool immediately)
         {
+            if (_dbConnection == null)
+            {
+                return false;
+            }
+
             if (!_needOpen && !immediately && !Variables.HasNotSavedVars)
             {
                 _needOpen = true;

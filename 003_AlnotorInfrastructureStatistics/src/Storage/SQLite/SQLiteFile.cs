@@ -284,9 +284,9 @@ namespace Alnotor.Infrastructure.Statistics.Storage.SQLite
 
         /// <summary>
         /// Works on FileName. When a password is set, the new file is created by opening without
-        /// one and calling ChangePassword. Schema is cleared because the tables are gone. Without a
-        /// password the file is only deleted, and the next open creates it empty. OnAfterRecreate
-        /// is raised only when these steps did not throw.
+        /// one and calling ChangePassword. Without a password the file is only deleted, and the next
+        /// open creates it empty. In both cases Schema is cleared because the tables are gone.
+        /// OnAfterRecreate is raised only when these steps did not throw.
         /// </summary>
         protected virtual void RecreateDBFile(string fileName)
         {
@@ -303,14 +303,14 @@ namespace Alnotor.Infrastructure.Statistics.Storage.SQLite
                     tmpConnection.Open();
                     tmpConnection.ChangePassword(_strPassword);
                     tmpConnection.Close();
-                    try
-                    {
-                        Schema.Clear();
-                    }
-                    catch
-                    {
+                }
+                try
+                {
+                    Schema.Clear();
+                }
+                catch
+                {
 
-                    }
                 }
                 OnAfterRecreate?.Invoke(this, EventArgs.Empty);
             }
@@ -346,12 +346,19 @@ namespace Alnotor.Infrastructure.Statistics.Storage.SQLite
                 mutex = new Mutex(false, MUTEX_ID, out createdNew, securitySettings);
                 if (!mutex.WaitOne(MUTEX_WAIT))
                 {
+                    mutex.Dispose();
                     mutex = null;
                     return false;
                 }
             }
+            catch (AbandonedMutexException)
+            {
+                // The previous holder ended without releasing it; the wait still gives ownership.
+                return true;
+            }
             catch (Exception)
             {
+                mutex?.Dispose();
                 mutex = null;
                 return false;
             }
@@ -368,7 +375,9 @@ namespace Alnotor.Infrastructure.Statistics.Storage.SQLite
             catch
             {
             }
-            // Cleared in every case, so a later GetMutex creates and waits on a new handle.
+            // Disposed and cleared in every case, so a later GetMutex creates and waits on a new
+            // handle.
+            mutex?.Dispose();
             mutex = null;
         }
 
@@ -391,6 +400,11 @@ namespace Alnotor.Infrastructure.Statistics.Storage.SQLite
                 if (OpenInternal())
                 {
                     IsOpened = true;
+                }
+                else if (!immediately)
+                {
+                    // Callers do not Close after a failed open, so the lock is given back here.
+                    ReleaseMutex();
                 }
             }
             return IsOpened;
