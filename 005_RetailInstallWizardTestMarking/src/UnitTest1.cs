@@ -70,10 +70,9 @@ namespace RetailInstallWizardTestMarking
 			Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
 			foreach (var OneCElement in oneCItems)
 			{
-				// Every support type name maps to a level here because the items were already
-				// filtered on this same dictionary; an unmapped name would throw
-				// KeyNotFoundException.
-				var konfaLvls = OneCElement.SupportTypes.Select(x => KonfaLvlToSupTypes[x.Name]);
+				// An element kept by the filter above may also have support types that map to no
+				// level here; only the mapped ones are looked up.
+				var konfaLvls = OneCElement.SupportTypes.Where(x => KonfaLvlToSupTypes.ContainsKey(x.Name)).Select(x => KonfaLvlToSupTypes[x.Name]);
 				foreach (var konfaLvl in konfaLvls)
 				{
 					// The first matching row wins, and an empty column 1 or 2 acts as a wildcard,
