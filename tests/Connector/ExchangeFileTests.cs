@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using ConnectorHelpers.Keeper;
@@ -53,18 +54,26 @@ namespace Alnotor.Tests.Connector
         }
 
         [Fact]
-        public void Saves_WriteTheirLineFormatsAndAppendToAnExistingFile()
+        public void Saves_WriteTheirLineFormatsWithAPointInAnyCultureAndAppendToAnExistingFile()
         {
             string file = _folder.File("out.txt");
-            var product = new SmProduct { Barcode = "111", Quantity = 3, Price = 9.5m };
+            var product = new SmProduct { Barcode = "111", Quantity = 2.5m, Price = 9.5m };
+            CultureInfo culture = CultureInfo.CurrentCulture;
+            CultureInfo.CurrentCulture = new CultureInfo("ru-RU");
+            try
+            {
+                SuperKitMobileHelper.SaveInventory(file, new List<SmProduct>());
+                Assert.False(File.Exists(file));
+                SuperKitMobileHelper.SaveInventory(file, new List<SmProduct> { product });
+                SuperKitMobileHelper.SavePriceCheck(file, new List<SmProduct> { product });
+                SuperKitMobileHelper.SaveInvoice(file, new List<SmInvoiceIncoming> { new SmInvoiceIncoming { Number = "7", TypeInvoice = InvoiceType.SalesInvoice, Items = new List<SmProduct> { product } } });
+            }
+            finally
+            {
+                CultureInfo.CurrentCulture = culture;
+            }
 
-            SuperKitMobileHelper.SaveInventory(file, new List<SmProduct>());
-            Assert.False(File.Exists(file));
-            SuperKitMobileHelper.SaveInventory(file, new List<SmProduct> { product });
-            SuperKitMobileHelper.SavePriceCheck(file, new List<SmProduct> { product });
-            SuperKitMobileHelper.SaveInvoice(file, new List<SmInvoiceIncoming> { new SmInvoiceIncoming { Number = "7", TypeInvoice = InvoiceType.SalesInvoice, Items = new List<SmProduct> { product } } });
-
-            Assert.Equal(new[] { "P;111;3", "C;111;9.5", "I;7;1", "II;7;1;111;3;;" }, File.ReadAllLines(file));
+            Assert.Equal(new[] { "P;111;2.5", "C;111;9.5", "I;7;1", "II;7;1;111;2.5;;" }, File.ReadAllLines(file));
         }
 
         [Fact]

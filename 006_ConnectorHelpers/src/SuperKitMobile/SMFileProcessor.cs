@@ -70,7 +70,7 @@ namespace ConnectorHelpers.SuperKitMobile {
                 foreach (var product in doc.Items) {
                     // The two trailing empty fields are written for every item line, even though
                     // nothing fills them.
-                    lines.Add($"{Const.PREFIX_DOC_BODY};{doc.Number};{docType};{product.Barcode};{product.Quantity};;");
+                    lines.Add($"{Const.PREFIX_DOC_BODY};{doc.Number};{docType};{product.Barcode};{product.Quantity.ToString(CultureInfo.InvariantCulture)};;");
                 }
             }
 
@@ -201,7 +201,7 @@ namespace ConnectorHelpers.SuperKitMobile {
         }
 
         private static string GetProductRow(string prefix, SmProduct product, bool isPriceCheck = false) {
-            return $"{prefix};{product.Barcode};{(isPriceCheck ? product.Price : product.Quantity)}";
+            return $"{prefix};{product.Barcode};{(isPriceCheck ? product.Price : product.Quantity).ToString(CultureInfo.InvariantCulture)}";
         }
 
         /// <summary>
