@@ -117,13 +117,15 @@ namespace StatisticSenderUtil
         }
 
         // send request
-        HttpWebResponse response = (HttpWebResponse)httpWebRequest.GetResponse();
-        // Error statuses throw from GetResponse and land in the catch. This check turns any other
-        // non-200 status into a failed attempt.
-        if (response.StatusCode != HttpStatusCode.OK)
+        using (HttpWebResponse response = (HttpWebResponse)httpWebRequest.GetResponse())
         {
-          CustomLogger.Instance.Log(response.StatusCode.ToString());
-          return false;
+          // Error statuses throw from GetResponse and land in the catch. This check turns any other
+          // non-200 status into a failed attempt.
+          if (response.StatusCode != HttpStatusCode.OK)
+          {
+            CustomLogger.Instance.Log(response.StatusCode.ToString());
+            return false;
+          }
         }
 
         // Delete file after send.
