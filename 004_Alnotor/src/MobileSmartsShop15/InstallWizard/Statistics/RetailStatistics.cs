@@ -398,7 +398,7 @@ namespace MobileSmartsShop15.InstallWizard.Statistics
           else
             CurrentPage = new PageData(pageName, pageNum, false);
         }
-      });
+      }, TaskScheduler.Default);
     }
 
     /// <summary>
