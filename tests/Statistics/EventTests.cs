@@ -143,9 +143,10 @@ namespace Alnotor.Tests.Statistics
             Assert.True(data.LinkFieldsToNestedData("Seconds", 60));
             Assert.False(data.LinkFieldsToNestedData("Seconds", 61));
 
-            Assert.Equal("{\"Finished\":{\"Welcome\":{\"TimeSpent\":\"00:01:00\"}},\"Seconds\":60.0}", data.GetJsonData().Single());
+            string nested = "{\"Finished\":{\"Welcome\":{\"TimeSpent\":\"00:01:00\"}},\"Seconds\":60.0}";
+            Assert.Equal(nested, data.GetJsonData().Single());
             Assert.False(data.SetNestedValue(new string[0], 1.0));
-            Assert.Equal("{\"Finished\":{\"Welcome\":{\"TimeSpent\":\"00:01:00\"}},\"Seconds\":60.0}", data.GetJsonData().Single());
+            Assert.Equal(nested, data.GetJsonData().Single());
         }
     }
 }
