@@ -49,16 +49,16 @@ namespace Zalritor.SMConnector.ServerSide
             // Initialize.
             ThreadPool.QueueUserWorkItem(x =>
             {
-                Log.Write($"Ожидание инициализации сервера...", 1);
+                Log.Write($"Ожидание инициализации сервера...", Const.LOGGER_LEVEL_INFO);
                 while (!_initialized)
                 {
                     Thread.Sleep(200);
                 }
-                Log.Write($"Инициализация сервера завершена", 1);
+                Log.Write($"Инициализация сервера завершена", Const.LOGGER_LEVEL_INFO);
 
                 if (!_isLogging)
                 {
-                    Log.Write($"Регистрация событий отключена", 1);
+                    Log.Write($"Регистрация событий отключена", Const.LOGGER_LEVEL_INFO);
                 }
                 //мониторинг loc/inp
                 if (!string.IsNullOrEmpty(_exchangeDirPath) && !string.IsNullOrEmpty(_exchangeFileIn))
@@ -74,7 +74,7 @@ namespace Zalritor.SMConnector.ServerSide
         /// Output is dropped entirely while isLogging is false. Only the constructor's own startup
         /// messages use Log.Write directly.
         /// </summary>
-        private void LogWrite(string text, int priority = 1)
+        private void LogWrite(string text, int priority = Const.LOGGER_LEVEL_INFO)
         {
             if (!_isLogging)
             {
@@ -522,7 +522,7 @@ namespace Zalritor.SMConnector.ServerSide
                 }
                 catch (Exception ex)
                 {
-                    LogWrite(ex.Message, 3);
+                    LogWrite(ex.Message, Const.LOGGER_LEVEL_ERROR);
                 }
             }
         }
@@ -565,7 +565,7 @@ namespace Zalritor.SMConnector.ServerSide
                 }
                 catch (Exception ex)
                 {
-                    LogWrite(ex.Message, 3);
+                    LogWrite(ex.Message, Const.LOGGER_LEVEL_ERROR);
                 }
             }
         }
@@ -613,7 +613,7 @@ namespace Zalritor.SMConnector.ServerSide
                 }
                 catch (Exception ex)
                 {
-                    LogWrite(ex.Message,3);
+                    LogWrite(ex.Message, Const.LOGGER_LEVEL_ERROR);
                 }
             }
         }

@@ -85,7 +85,7 @@ namespace ConnectorHelpers.SuperKitMobile {
         public static List<SmProduct> GetProductsPriceCheck(string fileName) {
             return File.Exists(fileName)
                 ? LoadSmFile(fileName)
-                    .Where(x => x.Data[0] == Const.PREFIX_DOC_PRODUCT && x.Data.Length > Const.INDEX_PROD_QUANTITY && x.Data[Const.INDEX_PROD_PRICE] != "" && decimal.Parse(x.Data[Const.INDEX_PROD_PRICE], CultureInfo.InvariantCulture) > 0)
+                    .Where(x => x.Data[Const.INDEX_PREFIX] == Const.PREFIX_DOC_PRODUCT && x.Data.Length > Const.INDEX_PROD_QUANTITY && x.Data[Const.INDEX_PROD_PRICE] != "" && decimal.Parse(x.Data[Const.INDEX_PROD_PRICE], CultureInfo.InvariantCulture) > 0)
                     .Select(s => new SmProduct {
                         Address = s.Data.Length > Const.INDEX_DOC_ADDRESS ? s.Data[Const.INDEX_DOC_ADDRESS] : "",
                         Barcode = s.Data[Const.INDEX_PROD_BARCODE],
@@ -106,7 +106,7 @@ namespace ConnectorHelpers.SuperKitMobile {
         public static List<SmProduct> GetProductsInventory(string fileName) {
             return File.Exists(fileName)
                 ? LoadSmFile(fileName)
-                    .Where(x => x.Data[0] == Const.PREFIX_DOC_PRODUCT && x.Data.Length > Const.INDEX_PROD_QUANTITY && (x.Data[Const.INDEX_PROD_PRICE] == "" || decimal.Parse(x.Data[Const.INDEX_PROD_PRICE], CultureInfo.InvariantCulture) == 0))
+                    .Where(x => x.Data[Const.INDEX_PREFIX] == Const.PREFIX_DOC_PRODUCT && x.Data.Length > Const.INDEX_PROD_QUANTITY && (x.Data[Const.INDEX_PROD_PRICE] == "" || decimal.Parse(x.Data[Const.INDEX_PROD_PRICE], CultureInfo.InvariantCulture) == 0))
                     .Select(s => new SmProduct {
                         Address = s.Data.Length > Const.INDEX_DOC_ADDRESS ? s.Data[Const.INDEX_DOC_ADDRESS] : "",
                         Barcode = s.Data[Const.INDEX_PROD_BARCODE],
@@ -127,7 +127,7 @@ namespace ConnectorHelpers.SuperKitMobile {
         public static List<SmProduct> GetProducts(string fileName) {
             return File.Exists(fileName)
                 ? LoadSmFile(fileName)
-                    .Where(x => x.Data[0] == Const.PREFIX_DOC_PRODUCT)
+                    .Where(x => x.Data[Const.INDEX_PREFIX] == Const.PREFIX_DOC_PRODUCT)
                     .Select(s => new SmProduct {
                         Address = s.Data.Length > Const.INDEX_DOC_ADDRESS ? s.Data[Const.INDEX_DOC_ADDRESS] : "",
                         Barcode = s.Data[Const.INDEX_PROD_BARCODE],
@@ -150,7 +150,7 @@ namespace ConnectorHelpers.SuperKitMobile {
                 var invoices = new List<SmInvoiceIncoming>();
                 var fileLines = LoadSmFile(fileName);
 
-                var headers = fileLines.Where(x => x.Data[0] == Const.PREFIX_DOC_HEADER).GroupBy(grp => new { 
+                var headers = fileLines.Where(x => x.Data[Const.INDEX_PREFIX] == Const.PREFIX_DOC_HEADER).GroupBy(grp => new { 
                     Number = grp.Data[Const.INDEX_DOC_NUMBER],
                     PartnerName = grp.Data[Const.INDEX_DOC_PARTNER_NAME],
                     InvoiceType = (InvoiceType)int.Parse(grp.Data[Const.INDEX_DOC_TYPE])
@@ -159,7 +159,7 @@ namespace ConnectorHelpers.SuperKitMobile {
                 // Each item line takes its name, price, address and reference barcode from the
                 // line just before it, so an "II" line must follow a line that has price fields.
                 // An "II" line on the first line of the file has index 0 and throws.
-                var products = fileLines.Where(x => x.Data[0] == Const.PREFIX_DOC_BODY)
+                var products = fileLines.Where(x => x.Data[Const.INDEX_PREFIX] == Const.PREFIX_DOC_BODY)
                         .Select(line => new SmProduct {
                             Barcode = line.Data[Const.INDEX_BODY_BARCODE],
                             Quantity = decimal.Parse(line.Data[Const.INDEX_BODY_QUANTITY], CultureInfo.InvariantCulture),
