@@ -159,7 +159,7 @@ namespace Alnotor.Infrastructure
                     if (xmlNodePath != null)
                         strToVersionPath = xmlNodePath.InnerText; // если есть более конкретное имя то используем его
                     var uri = path + (String.IsNullOrEmpty(productName) ? "" : productName);
-                    xmlRoot = GetUpdateFileXml((uri.EndsWith("/") ? uri + strToVersionPath : uri + @"/" + strToVersionPath) + @"/update.xml", isLocal);
+                    xmlRoot = GetUpdateFileXml((uri.EndsWith("/") ? uri + strToVersionPath : uri + @"/" + strToVersionPath) + "/" + FILE_UPDATE, isLocal);
                     XmlNode nodeVer = xmlRoot.SelectSingleNode("update/version");
 
                     Version ver = new Version(nodeVer.InnerText);
@@ -227,7 +227,7 @@ namespace Alnotor.Infrastructure
         {
             try
             {
-                XmlDocument xmlRoot = GetVersionsFileXml(path + (String.IsNullOrEmpty(name) ? "" : "/" + name) + @"/versions.xml", isLocal);
+                XmlDocument xmlRoot = GetVersionsFileXml(path + (String.IsNullOrEmpty(name) ? "" : "/" + name) + "/" + FILE_VERSIONS, isLocal);
                 if (xmlRoot != null)
                 {
                     if (!path.EndsWith("/")) path += "/";
@@ -268,8 +268,8 @@ namespace Alnotor.Infrastructure
                 {
                     return null;
                 }
-                string sizip = CombineUriToString(UpdatesBasePath, path + "/versions.xml");
-                MemoryStream buf = new MemoryStream(new WebClientTimeout() { Credentials = CredentialCache.DefaultCredentials, UseDefaultCredentials = true }.DownloadData(sizip));
+                string versionsUri = CombineUriToString(UpdatesBasePath, path + "/" + FILE_VERSIONS);
+                MemoryStream buf = new MemoryStream(new WebClientTimeout() { Credentials = CredentialCache.DefaultCredentials, UseDefaultCredentials = true }.DownloadData(versionsUri));
                 XmlDocument xmlRoot = new XmlDocument();
                 xmlRoot.Load(buf);
                 var result = new SoftwareVersionDescription();
@@ -277,18 +277,18 @@ namespace Alnotor.Infrastructure
                 result.Version = new Version(0, 0, 0, 0);
                 foreach (XmlNode nodeVersions in xmlRoot.SelectNodes(@"update/versions/version"))
                 {
-                    string name1 = nodeVersions.SelectSingleNode("name").InnerText;
-                    if (!(new Version(name1) > versionCurrent)) continue;
+                    string versionName = nodeVersions.SelectSingleNode("name").InnerText;
+                    if (!(new Version(versionName) > versionCurrent)) continue;
                     try
                     {
-                        var dd = name1;
+                        var versionPath = versionName;
                         XmlNode xmlNodePath = nodeVersions.SelectSingleNode("path");
                         if (xmlNodePath != null)
                         {
-                            dd = xmlNodePath.InnerText;
+                            versionPath = xmlNodePath.InnerText;
                         }
-                        string sizip1 = CombineUriToString(UpdatesBasePath, path + "/" + dd + "/update.xml");
-                        buf = new MemoryStream(new WebClientTimeout() { Credentials = CredentialCache.DefaultCredentials, UseDefaultCredentials = true }.DownloadData(sizip1));
+                        string updateUri = CombineUriToString(UpdatesBasePath, path + "/" + versionPath + "/" + FILE_UPDATE);
+                        buf = new MemoryStream(new WebClientTimeout() { Credentials = CredentialCache.DefaultCredentials, UseDefaultCredentials = true }.DownloadData(updateUri));
                         xmlRoot = new XmlDocument();
                         xmlRoot.Load(buf);
 
@@ -399,19 +399,19 @@ namespace Alnotor.Infrastructure
                 result.Version = new Version(0, 0, 0, 0);
                 foreach (XmlNode nodeVersions in xmlRoot.SelectNodes(@"update/versions/version"))
                 {
-                    var name1 = nodeVersions.SelectSingleNode("name").InnerText;
-                    if (!(new Version(name1) > versionCurrent)) continue;
+                    var versionName = nodeVersions.SelectSingleNode("name").InnerText;
+                    if (!(new Version(versionName) > versionCurrent)) continue;
                     try
                     {
-                        var dd = name1;
+                        var versionPath = versionName;
                         XmlNode xmlNodePath = nodeVersions.SelectSingleNode("path");
                         if (xmlNodePath != null)
                         {
-                            dd = xmlNodePath.InnerText;
+                            versionPath = xmlNodePath.InnerText;
                         }
 
                         pathLocal = Path.Combine(UpdatesBasePath, strName);
-                        pathLocal = Path.Combine(pathLocal, dd);
+                        pathLocal = Path.Combine(pathLocal, versionPath);
                         pathLocal = Path.Combine(pathLocal, FILE_UPDATE);
 
                         buf = new MemoryStream(new WebClientTimeout { Credentials = CredentialCache.DefaultCredentials, UseDefaultCredentials = true }.DownloadData(pathLocal));
