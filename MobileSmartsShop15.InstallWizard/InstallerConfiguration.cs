@@ -53,12 +53,12 @@ namespace MobileSmartsShop15.InstallWizard
     {
       try
       {
-        Assembly thisA = typeof(InstallerConfiguration).Assembly;
+        Assembly assembly = typeof(InstallerConfiguration).Assembly;
         // The resource is matched by substring, so a namespace prefix on the name does not matter.
         // If nothing matches, the name is null, the stream call throws, and the fallback below is
         // used.
-        var resourceName = thisA.GetManifestResourceNames().FirstOrDefault(x => x.Contains(installerConfigName));
-        using (var stream = thisA.GetManifestResourceStream(resourceName))
+        var resourceName = assembly.GetManifestResourceNames().FirstOrDefault(x => x.Contains(installerConfigName));
+        using (var stream = assembly.GetManifestResourceStream(resourceName))
         {
           XmlSerializer xml = new XmlSerializer(typeof(InstallerConfiguration));
           InstallerConfiguration config = (InstallerConfiguration)xml.Deserialize(stream);

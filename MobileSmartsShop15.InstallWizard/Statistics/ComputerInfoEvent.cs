@@ -85,9 +85,9 @@ namespace MobileSmartsShop15.InstallWizard.Statistics
             data.Id = new IDField("Name", "TotalMemory");
             try
             {
-                using (var spaceSearcher = new ManagementObjectSearcher("select * from Win32_ComputerSystem"))
+                using (var searcher = new ManagementObjectSearcher("select * from Win32_ComputerSystem"))
                 {
-                    foreach (var o in spaceSearcher.Get())
+                    foreach (var o in searcher.Get())
                     {
                         var obj = (ManagementObject)o;
                         // TotalPhysicalMemory is in bytes, and dividing by 1048576 gives MiB
@@ -108,10 +108,10 @@ namespace MobileSmartsShop15.InstallWizard.Statistics
             data.Id = new IDField("Name", "OS(WMI)");
             try
             {
-                using (var spaceSearcher = new ManagementObjectSearcher("select * from Win32_OperatingSystem"))
+                using (var searcher = new ManagementObjectSearcher("select * from Win32_OperatingSystem"))
                 {
                     string dataStr = "";
-                    foreach (var o in spaceSearcher.Get())
+                    foreach (var o in searcher.Get())
                     {
                         var obj = (ManagementObject)o;
                         // Each property is appended only when WMI reports it, so the text can have
@@ -133,11 +133,11 @@ namespace MobileSmartsShop15.InstallWizard.Statistics
             data.Id = new IDField("Name", "CPU");
             try
             {
-                using (var spaceSearcher = new ManagementObjectSearcher("select * from Win32_Processor"))
+                using (var searcher = new ManagementObjectSearcher("select * from Win32_Processor"))
                 {
                     string dataStr = "";
                     int i = 1;
-                    foreach (var o in spaceSearcher.Get())
+                    foreach (var o in searcher.Get())
                     {
                         var obj = (ManagementObject)o;
                         // Processors are numbered from 1 in enumeration order, giving "CPU1:
@@ -171,17 +171,17 @@ namespace MobileSmartsShop15.InstallWizard.Statistics
         {
             var data = new DictionaryData("ComputerInfo");
             data.Id = new IDField("Name", "OS(Environment)");
-            var environemnt = new StringBuilder(string.Empty);
-            environemnt.AppendFormat("Operation System:  {0}", Environment.OSVersion);
-            environemnt.Append("\n");
+            var info = new StringBuilder(string.Empty);
+            info.AppendFormat("Operation System:  {0}", Environment.OSVersion);
+            info.Append("\n");
             // Environment.Version is the CLR version, and all 4.x frameworks share it. That is why
             // the installed framework list is read from the registry separately.
-            environemnt.AppendFormat("Framework:  {0}", Environment.Version);
-            environemnt.Append("\n");
-            environemnt.AppendFormat("ProcessorCount {0}", Environment.ProcessorCount);
-            environemnt.Append("\n");
-            environemnt.AppendFormat("Is64BitProcess {0}", Is64Bit());
-            data.Add("Value", environemnt);
+            info.AppendFormat("Framework:  {0}", Environment.Version);
+            info.Append("\n");
+            info.AppendFormat("ProcessorCount {0}", Environment.ProcessorCount);
+            info.Append("\n");
+            info.AppendFormat("Is64BitProcess {0}", Is64Bit());
+            data.Add("Value", info);
             return data;
         }
 
@@ -189,7 +189,7 @@ namespace MobileSmartsShop15.InstallWizard.Statistics
         {
             var data = new DictionaryData("ComputerInfo");
             data.Id = new IDField("Name", "Frameworks");
-            var environemnt = new StringBuilder(string.Empty);
+            var info = new StringBuilder(string.Empty);
             try
             {
                 // An empty machine name opens the local machine's hive.
@@ -209,11 +209,11 @@ namespace MobileSmartsShop15.InstallWizard.Statistics
                                 string install = versionKey.GetValue("Install", "").ToString();
                                 if (install == "" && name != "")
                                 {
-                                    environemnt.AppendLine(versionKeyName + "  " + name);
+                                    info.AppendLine(versionKeyName + "  " + name);
                                 }
                                 else if (sp != "" && install == "1")
                                 {
-                                    environemnt.AppendLine(versionKeyName + "  " + name + "  SP" + sp);
+                                    info.AppendLine(versionKeyName + "  " + name + "  SP" + sp);
                                 }
 
                                 // Keys such as v4 keep no Version of their own, so their profile
@@ -233,17 +233,17 @@ namespace MobileSmartsShop15.InstallWizard.Statistics
                                             install = subKey.GetValue("Install", "").ToString();
                                             if (install == "")
                                             {
-                                                environemnt.AppendLine(versionKeyName + "  " + name);
+                                                info.AppendLine(versionKeyName + "  " + name);
                                             }
                                             else
                                             {
                                                 if (sp != "" && install == "1")
                                                 {
-                                                    environemnt.AppendLine(versionKeyName + "  " + subKeyName + "  " + name + "  SP" + sp);
+                                                    info.AppendLine(versionKeyName + "  " + subKeyName + "  " + name + "  SP" + sp);
                                                 }
                                                 else if (install == "1")
                                                 {
-                                                    environemnt.AppendLine(versionKeyName + "  " + subKeyName + "  " + name);
+                                                    info.AppendLine(versionKeyName + "  " + subKeyName + "  " + name);
                                                 }
                                             }
                                         }
@@ -260,7 +260,7 @@ namespace MobileSmartsShop15.InstallWizard.Statistics
 
             }
             // Any registry failure keeps whatever lines were gathered before it.
-            data.Add("Value", environemnt);
+            data.Add("Value", info);
             return data;
         }
 

@@ -47,7 +47,7 @@ namespace MobileSmartsShop15.InstallWizard.Statistics
 
     public static bool IsEmployee { get { return _isEmployee; } }
 
-    static readonly bool _sendYandexMertica = false;
+    static readonly bool _sendYandexMetrica = false;
     public const String STATISTIC_SENDER_UTIL_NAME = "StatSenderUtil.exe";
 
     public enum InstallStatus
@@ -99,7 +99,7 @@ namespace MobileSmartsShop15.InstallWizard.Statistics
     public class PageData
     {
       public int PageNumber;
-      public PageData(string pageName, int pageNumber, bool wasSkipepd)
+      public PageData(string pageName, int pageNumber, bool wasSkipped)
       {
         PageName = pageName;
         PageNumber = pageNumber;
@@ -231,7 +231,7 @@ namespace MobileSmartsShop15.InstallWizard.Statistics
 
         var eventProcessor = new ImmediatelyEventProcessor();
 
-        if (_sendYandexMertica)
+        if (_sendYandexMetrica)
         {
           //YandexMertica
           var metricaProcessor = new YandexMetricaEventProcessor("YANDEX_METRICA_API_KEY_PLACEHOLDER",
@@ -257,7 +257,7 @@ namespace MobileSmartsShop15.InstallWizard.Statistics
 
     public static bool CheckSendYandexMetrica()
     {
-      return _sendYandexMertica;
+      return _sendYandexMetrica;
     }
 
     public static void SendEvents(int installFinished)
@@ -281,7 +281,7 @@ namespace MobileSmartsShop15.InstallWizard.Statistics
       }
       catch (Exception e)
       {
-        if (_sendYandexMertica)
+        if (_sendYandexMetrica)
         {
           YandexMetricaEventProcessor.SendCrashReport(e);
         }
@@ -294,7 +294,6 @@ namespace MobileSmartsShop15.InstallWizard.Statistics
       try
       {
         //selected param;
-        var selectedParamTableName = SELECTED_PARAM_TABLENAME;
         var list = new List<KeyValuePair<string, object>>(){
           new KeyValuePair<string, object>("Product", "Retail15"),
           new KeyValuePair<string, object>("ProductVersion", Application.ProductVersion),
@@ -307,10 +306,10 @@ namespace MobileSmartsShop15.InstallWizard.Statistics
           new KeyValuePair<string, object>("InstallationMode", InstallationMode),
           new KeyValuePair<string, object>("PlatformUpdateChoice", PlatformUpdateChoice.ToString())
         };        
-        Add(selectedParamTableName, list);
+        Add(SELECTED_PARAM_TABLENAME, list);
         //Wizard finished
-        Add(selectedParamTableName, new KeyValuePair<string, object>("TimeSpent", null), TimeSpent);
-        Add(selectedParamTableName, new KeyValuePair<string, object>("WizzardFinished", null), null, installFinished);
+        Add(SELECTED_PARAM_TABLENAME, new KeyValuePair<string, object>("TimeSpent", null), TimeSpent);
+        Add(SELECTED_PARAM_TABLENAME, new KeyValuePair<string, object>("WizzardFinished", null), null, installFinished);
 
 
       }
@@ -325,16 +324,15 @@ namespace MobileSmartsShop15.InstallWizard.Statistics
       try
       {
         //Pages
-        var tabelname = "WizardProcess";
-        var sortedDict = _visitedPages.ToList();
+        var tableName = "WizardProcess";
+        var sortedPages = _visitedPages.ToList();
         // Pages are sent in path order, and their time is given in minutes.
-        sortedDict.Sort((pair1, pair2) => pair1.Value.PageNumber.CompareTo(pair2.Value.PageNumber));
-        foreach (var item in sortedDict)
+        sortedPages.Sort((pair1, pair2) => pair1.Value.PageNumber.CompareTo(pair2.Value.PageNumber));
+        foreach (var item in sortedPages)
         {
-          var pageNameData = new DictionaryData(tabelname);
+          var pageNameData = new DictionaryData(tableName);
           var pageName = item.Key.ToString();
-          var pagenum = item.Value.PageNumber;
-          pageNameData.Id = new IDField("PageNumber", pagenum);
+          pageNameData.Id = new IDField("PageNumber", item.Value.PageNumber);
           pageNameData.Add("PageName", pageName);
           pageNameData.Add("TimeSpent", item.Value.TimeSpent.TotalMinutes);
 
@@ -345,15 +343,15 @@ namespace MobileSmartsShop15.InstallWizard.Statistics
                     pageName,
                     "TimeSpent"
             };
-          // Runs only when _sendYandexMertica is set.
-          if (_sendYandexMertica)
+          // Runs only when _sendYandexMetrica is set.
+          if (_sendYandexMetrica)
           {
-            var metricaPageName = new YandexMetricaData(tabelname);
+            var metricaPageName = new YandexMetricaData(tableName);
             metricaPageName.SetNestedValue(nestedKeyPath, @"{""__type"": ""number:#System"" }");
             metricaPageName.LinkFieldTypeToNestedData("TimeSpent", @"{""__type"": ""number:#System"" }");
             var metricPageSimpleEvent = new YandexMetricaEvent(metricaPageName);
             Statistic.Instance.SendEvent(metricPageSimpleEvent);
-            var metricaTimePageName = new YandexMetricaData(tabelname);
+            var metricaTimePageName = new YandexMetricaData(tableName);
             metricaTimePageName.SetNestedValue(nestedKeyPath, item.Value.TimeSpent.ToString());
             metricaTimePageName.LinkFieldsToNestedData("TimeSpent", item.Value.TimeSpent.TotalSeconds);
             metricPageSimpleEvent = new YandexMetricaEvent(metricaTimePageName);
@@ -365,7 +363,7 @@ namespace MobileSmartsShop15.InstallWizard.Statistics
       catch (Exception ex)
       {
         Log.Write(ex, Log.LogType.Error);
-        if (_sendYandexMertica)
+        if (_sendYandexMetrica)
         {
           YandexMetricaEventProcessor.SendCrashReport(ex);
         }
@@ -435,7 +433,7 @@ namespace MobileSmartsShop15.InstallWizard.Statistics
           }
           var simpleEvent = new SimpleEvent(data);
           Statistic.Instance.SendEvent(simpleEvent);
-          if (_sendYandexMertica && !string.IsNullOrEmpty(itemToString))
+          if (_sendYandexMetrica && !string.IsNullOrEmpty(itemToString))
           {
             var metricaData = new YandexMetricaData(tableName);
             metricaData.Add(item.Key.ToString(), itemToString);
@@ -460,16 +458,14 @@ namespace MobileSmartsShop15.InstallWizard.Statistics
     {
       try
       {
-        var environemntValue = GetValueFromRegedit(FLAG_PATH, FLAG_VALUENAME);
-        if (environemntValue == null)
+        var flagValue = GetValueFromRegedit(FLAG_PATH, FLAG_VALUENAME);
+        if (flagValue == null)
           return false;
-        int i;
         // A present value that is not an int, such as a string, still marks an employee. An int
         // marks one only when it is at least 1.
-        if (environemntValue is int)
+        if (flagValue is int)
         {
-          i = (int)environemntValue;
-          if (i < 1)
+          if ((int)flagValue < 1)
             return false;
         }
         return true;
