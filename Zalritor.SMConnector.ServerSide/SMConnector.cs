@@ -475,13 +475,13 @@ namespace Zalritor.SMConnector.ServerSide
                 }
             });
         }
-        private void ExportPriceCheck(DocumentCollection allDocumnets)
+        private void ExportPriceCheck(DocumentCollection allDocuments)
         {
             // Export is skipped without a log entry when the directory or output file name is
             // empty.
             if (!string.IsNullOrEmpty(_exchangeDirPath) && !string.IsNullOrEmpty(_exchangeFileOut))
             {
-                var exportDocumentsCheckPrice = allDocumnets
+                var exportDocumentsCheckPrice = allDocuments
                                     .Where(x => x.DocumentTypeName == _priceChekTypeDocument)
                                     .ToList();
 
@@ -531,11 +531,11 @@ namespace Zalritor.SMConnector.ServerSide
         /// Collects the current (counted) items of all finished inventory documents into one flat
         /// list. Document boundaries and numbers are not kept, because DocNumber is always empty.
         /// </summary>
-        private void ExportInventory(DocumentCollection allDocumnets)
+        private void ExportInventory(DocumentCollection allDocuments)
         {
             if (!string.IsNullOrEmpty(_exchangeDirPath) && !string.IsNullOrEmpty(_exchangeFileOut))
             {
-                var exportDocumentsInventory = allDocumnets
+                var exportDocumentsInventory = allDocuments
                                     .Where(x => x.DocumentTypeName == _inventoryTypeDocument)
                                     .ToList();
 
@@ -570,11 +570,11 @@ namespace Zalritor.SMConnector.ServerSide
             }
         }
 
-        private void ExportInvoice(DocumentCollection allDocumnets)
+        private void ExportInvoice(DocumentCollection allDocuments)
         {
             if (!string.IsNullOrEmpty(_exchangeDirPath) && !string.IsNullOrEmpty(_exchangeFileOut))
             {
-                var exportDocumentsInvoice = allDocumnets
+                var exportDocumentsInvoice = allDocuments
                     .Where(x => x.DocumentTypeName == _invoiceTypeDocument)
                     .ToList();
 

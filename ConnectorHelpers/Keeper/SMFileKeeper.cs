@@ -86,8 +86,7 @@ namespace ConnectorHelpers.Keeper {
                 try {
                     // A Created event can fire while the writer still holds the file. Without this
                     // wait, reading it would throw and the file would be left undeleted.
-                    var result = WaitForFile(fullpath);
-                    if (result) {
+                    if (WaitForFile(fullpath)) {
                         var Products = SuperKitMobileHelper.GetProductsInventory(fullpath);
                         if (Products.Count > 0) {
                             Log.Write($"Файл выгрузки содержит позиции для инвентаризации: {Products.Count}", Const.LOGGER_LEVEL_INFO);
@@ -225,9 +224,9 @@ namespace ConnectorHelpers.Keeper {
         /// The file is removed only when it had entities. An empty file stays in place and is not
         /// read again until it is created anew.
         /// </summary>
-        private void LoadEvent<T>(string path, OnFileLoadEvent<T> onLoadEvent, List<T> enteties) where T : new() {
-            if (enteties.Count > 0) {
-                onLoadEvent?.Invoke(enteties);
+        private void LoadEvent<T>(string path, OnFileLoadEvent<T> onLoadEvent, List<T> entities) where T : new() {
+            if (entities.Count > 0) {
+                onLoadEvent?.Invoke(entities);
 
                 DeleteFile(path);
             } else {
