@@ -52,8 +52,7 @@ namespace Alnotor.Infrastructure.Statistics.Event
 			yield return GetCreateDate();
 			if (_withDriveInfo)
 			{
-				var driveInfo = GetDriveInfo();
-				foreach (var item in driveInfo)
+				foreach (var item in GetDriveInfo())
 				{
 					// One item per ready drive, keyed by the drive name with the unit suffix, e.g.
 					// "C:\(MB Avaliable/Total)".

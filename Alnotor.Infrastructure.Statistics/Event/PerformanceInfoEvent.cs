@@ -40,8 +40,7 @@ namespace Alnotor.Infrastructure.Statistics.Event
             yield return GetWorkingTime();
             if (startCount++ > 5)
             {
-				var performance = Performance();
-				foreach (var item in performance)
+				foreach (var item in Performance())
 				{
 					double currentValue = item.Value;
 					yield return DictionaryAggregateData.CreateDoubleAVGCounter(Name,item.Key, currentValue,currentValue);
@@ -86,7 +85,7 @@ namespace Alnotor.Infrastructure.Statistics.Event
 		public static double ConvertBytesToMegabytes(long bytes)
 		{
 			// Works in float, rounded to 2 places, e.g. 1572864 bytes gives 1.5.
-			return Math.Round((double)(bytes / 1024f / 1024f), 2);
+			return Math.Round(bytes / 1024f / 1024f, 2);
 		}
 		public static void Send()
 		{

@@ -649,13 +649,11 @@ namespace Alnotor.Infrastructure.Statistics.Storage.SQLite
             {
                 yield break;
             }
-            string query = GetSelectSql(table.Table, field);
-
             // Lazy iterator on the shared command. Finish enumerating before running any other
             // query through this instance.
             SQLiteCommand cmd = GetCommand();
             cmd.Parameters.Clear();
-            cmd.CommandText = query;
+            cmd.CommandText = GetSelectSql(table.Table, field);
             cmd.Parameters.AddWithValue("@param1", value);
 
             foreach (IData data in ProcessTableRow(cmd, table.Table))
@@ -723,10 +721,8 @@ namespace Alnotor.Infrastructure.Statistics.Storage.SQLite
                 }
 
                 sb.Append(");");
-                string cmd_text = sb.ToString();
-
                 SQLiteCommand cmd = GetCommand();
-                cmd.CommandText = cmd_text;
+                cmd.CommandText = sb.ToString();
                 ExecuteNonQuery(cmd);
 
                 table.Exist = true;
@@ -854,10 +850,8 @@ namespace Alnotor.Infrastructure.Statistics.Storage.SQLite
             }
 
             SQLiteCommand cmd = GetCommand();
-            string query = string.Format("SELECT COUNT(*) from {0} where {1} = @param1", QuoteIdentifier(table.Table), QuoteIdentifier(id.FieldName));
-
             cmd.Parameters.Clear();
-            cmd.CommandText = query;
+            cmd.CommandText = string.Format("SELECT COUNT(*) from {0} where {1} = @param1", QuoteIdentifier(table.Table), QuoteIdentifier(id.FieldName));
             cmd.Parameters.AddWithValue("@param1", id.Value);
 
             return ExecuteScalar(cmd) > 0;
