@@ -92,10 +92,9 @@ namespace StatisticSenderUtil
         formDataStream.Write(trailer, 0, trailer.Length);
 
         // Prep hardwareId and add it to request.
-        var hardwareId = machineHardwareId;
         var serverUrl = new Uri(url);
 
-        var clientEndpoint = AddQuery(serverUrl, "deviceId", hardwareId);
+        var clientEndpoint = AddQuery(serverUrl, "deviceId", machineHardwareId);
 
         // Prep request
         HttpWebRequest httpWebRequest = (HttpWebRequest)HttpWebRequest.Create(clientEndpoint);
