@@ -10,7 +10,7 @@ using Xunit;
 
 namespace RetailInstallWizardTestMarking
 {
-	public class UnitTest1
+	public class WorkSchemeMarkingTests
 	{
 		private readonly Dictionary<string, string> KonfaLvlToSupTypes = new Dictionary<string, string>
 		{
@@ -65,7 +65,7 @@ namespace RetailInstallWizardTestMarking
 			var oneCItems = OneCConfigurationElement.GetAvaliableList("")
 				.Where(x => x.SupportTypes.Exists(t => KonfaLvlToSupTypes.ContainsKey(t.Name)));
 			var result = new List<(string konfaLvl, string OneCElementID, string[] FromWorkScheme)>();
-			var logData = LoadWorkSchema();
+			var workSchemeRows = LoadWorkSchema();
 
 			Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
 			foreach (var OneCElement in oneCItems)
@@ -78,7 +78,7 @@ namespace RetailInstallWizardTestMarking
 					// The first matching row wins, and an empty column 1 or 2 acts as a wildcard,
 					// so a generic row earlier in the file can satisfy an item that has no
 					// specific entry.
-					var fieldsFromWorkScheme = logData.Find(fields =>
+					var fieldsFromWorkScheme = workSchemeRows.Find(fields =>
 						(string.IsNullOrEmpty(fields[1]) ||
 						 string.Equals(OneCElement?.ID, fields[1], StringComparison.OrdinalIgnoreCase)) &&
 						(string.IsNullOrEmpty(fields[2]) ||
@@ -100,7 +100,7 @@ namespace RetailInstallWizardTestMarking
 					throw new FileNotFoundException("Resource " + PATH_TO_WORKSCHEME + " not found.");
 				
 				Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
-				var logData = new List<string[]>();
+				var workSchemeRows = new List<string[]>();
 				// The work scheme resource is read as code page 1251, which .NET Framework only
 				// provides after the provider registration above.
 				using (var reader = new StreamReader(standardWorkSchema, Encoding.GetEncoding(1251)))
@@ -118,11 +118,11 @@ namespace RetailInstallWizardTestMarking
 						}
 
 						var row = CsvParser.ParseLine(line, ';', 0)?.Cast<string>().ToArray();
-						if (row != null) logData.Add(row);
+						if (row != null) workSchemeRows.Add(row);
 					}
 				}
 
-				return logData;
+				return workSchemeRows;
 			}
 		}
 	}
