@@ -12,7 +12,7 @@ namespace RetailInstallWizardTestMarking
 {
 	public class WorkSchemeMarkingTests
 	{
-		private readonly Dictionary<string, string> KonfaLvlToSupTypes = new Dictionary<string, string>
+		private readonly Dictionary<string, string> SupportTypeToKonfaLvl = new Dictionary<string, string>
 		{
 			{ "ShopMini", "RTL15Min" },
 			{ "Shop15Mini", "RTL15Min" },
@@ -63,7 +63,7 @@ namespace RetailInstallWizardTestMarking
 		private List<(string konfaLvl, string OneCElementID, string[] FromWorkScheme)> GetItemsToTest()
 		{
 			var oneCItems = OneCConfigurationElement.GetAvaliableList("")
-				.Where(x => x.SupportTypes.Exists(t => KonfaLvlToSupTypes.ContainsKey(t.Name)));
+				.Where(x => x.SupportTypes.Exists(t => SupportTypeToKonfaLvl.ContainsKey(t.Name)));
 			var result = new List<(string konfaLvl, string OneCElementID, string[] FromWorkScheme)>();
 			var workSchemeRows = LoadWorkSchema();
 
@@ -72,7 +72,7 @@ namespace RetailInstallWizardTestMarking
 			{
 				// An element kept by the filter above may also have support types that map to no
 				// level here; only the mapped ones are looked up.
-				var konfaLvls = OneCElement.SupportTypes.Where(x => KonfaLvlToSupTypes.ContainsKey(x.Name)).Select(x => KonfaLvlToSupTypes[x.Name]);
+				var konfaLvls = OneCElement.SupportTypes.Where(x => SupportTypeToKonfaLvl.ContainsKey(x.Name)).Select(x => SupportTypeToKonfaLvl[x.Name]);
 				foreach (var konfaLvl in konfaLvls)
 				{
 					// The first matching row wins, and an empty column 1 or 2 acts as a wildcard,

@@ -189,8 +189,8 @@ namespace MobileSmartsShop15.InstallWizard.Statistics
             _droppedPages[key].TimeSpent += (now.Subtract(_lastVisitedPageDate));
             _droppedPages[key].PageNumber = CurrentPage.PageNumber;
             _visitedPages[key] = _droppedPages[key];
-            PageData temp;
-            _droppedPages.TryRemove(key, out temp);
+            PageData removed;
+            _droppedPages.TryRemove(key, out removed);
           }
           else
           {
@@ -390,8 +390,8 @@ namespace MobileSmartsShop15.InstallWizard.Statistics
             var prevPageName = CurrentPage.PageName;
             CurrentPage = new PageData(pageName, pageNum, false);
             _droppedPages[prevPageName] = _visitedPages[prevPageName];
-            PageData b;
-            _visitedPages.TryRemove(prevPageName, out b);
+            PageData removed;
+            _visitedPages.TryRemove(prevPageName, out removed);
           }
           else
             CurrentPage = new PageData(pageName, pageNum, false);
