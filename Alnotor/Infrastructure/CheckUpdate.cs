@@ -243,15 +243,15 @@ namespace Alnotor.Infrastructure
         {
             try
             {
-                var o = new Uri(baseUri);
-                if (!string.IsNullOrEmpty(o.AbsolutePath) && (o.AbsolutePath != "/"))
+                var uri = new Uri(baseUri);
+                if (!string.IsNullOrEmpty(uri.AbsolutePath) && (uri.AbsolutePath != "/"))
                 {
                     // Problem here "server: base/path, client: may/be/it/is/absolute/uri" -> "server: base/path/may/be/it/is/absolute/uri" 
-                    string subject = Path.Combine(o.AbsolutePath + "/", relativeOrAbsoluteUri);
-                    return new Uri(o, subject).ToString();
+                    string subject = Path.Combine(uri.AbsolutePath + "/", relativeOrAbsoluteUri);
+                    return new Uri(uri, subject).ToString();
                 }
                 else
-                    return new Uri(o, relativeOrAbsoluteUri).ToString();
+                    return new Uri(uri, relativeOrAbsoluteUri).ToString();
             }
             catch (Exception) { }
             return string.Empty;
